@@ -728,7 +728,7 @@ public sealed class Plugin : BaseUnityPlugin
         }
 
         // If any detail read throws, every text field is replaced with a placeholder, so the row
-        // still renders.
+        // still renders, and the entry is not valid, so a load falls back to a backup.
         try
         {
             entry.DisplayName = FirstNonEmpty(stats.SaveFileGetTeamName(entry.FileName), entry.FileName);
@@ -742,6 +742,7 @@ public sealed class Plugin : BaseUnityPlugin
         catch (Exception ex)
         {
             Logger.LogDebug($"Could not read save details for {entry.FileName}: {ex.Message}");
+            entry.IsValid = false;
             entry.DisplayName = entry.FileName + " (unreadable)";
             entry.DateText = "Unknown date";
             entry.LevelText = "?";
