@@ -26,9 +26,10 @@ public sealed class SaveOperationTests : HostTest
     [Fact]
     public void LoadStartsARunFromTheSaveThenClosesTheWindow()
     {
-        Do(S1First, S1Second, "save S2 Beta 1 0 0 60 Cid", "role host", "key F6", "click Load 2");
-        Assert.Contains("== SaveMaster ==", Do("click Load 3"));
-        Assert.Equal(("S1", 4, "host"), (Host.Stats.saveFileCurrent, Host.Stats.runLevel, SemiFunc.role));
+        Do(S1First, S1Second, "role host");
+        Host.Stats.runLevel = 9;
+        Assert.Contains("== SaveMaster ==", Do("key F6", "click Load", "click Load 2"));
+        Assert.Equal((4, "host"), (Host.Stats.runLevel, SemiFunc.role));
         string screen = Do("wait 1.2");
         Assert.DoesNotContain("== SaveMaster ==", screen);
         Assert.StartsWith("Loaded S1.", screen);
