@@ -26,7 +26,6 @@ public sealed class Host : IDisposable
         // A game in play keeps the cursor hidden and locked.
         Cursor.visible = false;
         Cursor.lockState = CursorLockMode.Locked;
-        Engine.Enter();
         Stats = _game.AddComponent<StatsManager>();
         Run = _game.AddComponent<RunManager>();
         _loader.AddComponent<Plugin>();

@@ -85,12 +85,10 @@ public static class Engine
     public static List<Exception> Errors { get; } = [];
     public static int FrameCount { get; private set; }
 
-    /// <summary>Awaited work started outside a frame, by the host's own calls, also comes back to the main thread.</summary>
-    public static void Enter() => SynchronizationContext.SetSynchronizationContext(Context);
-
+    /// <summary>The context stays set between frames, so awaited work started by the host's own calls also comes back here.</summary>
     public static void RunFrame()
     {
-        Enter();
+        SynchronizationContext.SetSynchronizationContext(Context);
         FrameCount++;
         Input.NextFrame();
         Context.RunPosted();
