@@ -23,6 +23,7 @@ public sealed class Host : IDisposable
         Application.persistentDataPath = Path.GetFullPath(dataFolder);
         SemiFunc.role = "single";
         SemiFunc.levelType = "level";
+        SemiFunc.textInputActive = false;
         // A game in play keeps the cursor hidden and locked.
         Cursor.visible = false;
         Cursor.lockState = CursorLockMode.Locked;

@@ -1,5 +1,5 @@
-// Stand-in for the BepInEx 5 mod loader as a loaded plug-in sees it: the plug-in attribute, the base
-// class with its config file and logger, and HarmonyX's UnpatchSelf, which BepInEx ships.
+// Stand-in for the BepInEx 5 mod loader as a loaded plug-in sees it: the plug-in attribute and the
+// base class with its config file and logger.
 using System;
 using System.IO;
 using System.Reflection;

@@ -32,14 +32,14 @@ public class StatsManager : MonoBehaviour
 
     private void Awake() => instance = this;
 
-    /// <summary>The old main file is kept first as the next backup, numbered one higher than the newest.</summary>
+    /// <summary>The old main file is kept first as the next backup, numbered one higher than the newest (listed first).</summary>
     public void SaveGame(string fileName)
     {
         string path = MainPath(fileName);
         Directory.CreateDirectory(Path.GetDirectoryName(path));
         if (File.Exists(path))
         {
-            int next = SaveFileGetBackups(fileName, SavesRoot).Select(BackupNumber).DefaultIfEmpty(0).Max() + 1;
+            int next = SaveFileGetBackups(fileName, SavesRoot).Select(BackupNumber).FirstOrDefault() + 1;
             File.Move(path, Path.Combine(Path.GetDirectoryName(path), $"{fileName}_BACKUP{next}.es3"));
         }
 
